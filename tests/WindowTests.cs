@@ -47,7 +47,7 @@ public class WindowTests {
 
     static LinkLabel Link(Control parent, string text) {
         foreach (Control c in parent.Controls) {
-            LinkLabel found = c as LinkLabel != null && c.Text == text ? (LinkLabel)c : Link(c, text);
+            LinkLabel found = c is LinkLabel && c.Text == text ? (LinkLabel)c : Link(c, text);
             if (found != null) return found;
         }
         return null;
