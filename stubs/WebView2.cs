@@ -44,9 +44,16 @@ namespace Microsoft.Web.WebView2.Core {
         public bool Cancel { get; set; }
     }
 
+    public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
+
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs {
-        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess) { IsSuccess = isSuccess; }
+        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess,
+                CoreWebView2WebErrorStatus status = CoreWebView2WebErrorStatus.Unknown) {
+            IsSuccess = isSuccess;
+            WebErrorStatus = status;
+        }
         public bool IsSuccess { get; }
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; }
     }
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs {
@@ -74,7 +81,11 @@ namespace Microsoft.Web.WebView2.Core {
         public void Navigate(string uri) {
             CoreWebView2NavigationStartingEventArgs starting = new CoreWebView2NavigationStartingEventArgs(uri);
             NavigationStarting?.Invoke(this, starting);
-            if (starting.Cancel) return;
+            // As in the real runtime, a navigation that the host cancels still completes, unsuccessfully.
+            if (starting.Cancel) {
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.OperationCanceled));
+                return;
+            }
             int id = ++navigation;
             // Only the newest navigation is shown; one that another has overtaken is dropped.
             Task.Run(() => Load(uri)).ContinueWith(t => view.BeginInvoke(new Action(() => {
