@@ -272,6 +272,9 @@ class MainForm : Form {
         };
         cw.NavigationCompleted += async (s, e) => {
             if (e.IsSuccess) { failCount = 0; return; }
+            // A cancelled navigation (an outside address, or one that a newer one overtook) is no
+            // failed load and is not retried.
+            if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
             // A failed load is retried every 1.5 s. After 40 failures in a row (about 60 s) it
             // stops retrying until a load succeeds again.
             if (++failCount > 40) return; // ~60 s

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
@@ -18,10 +19,14 @@ sealed class Window : IDisposable {
 
     public static void Call(Form form, string name) { form.GetType().GetMethod(name, Program.Any).Invoke(form, null); }
 
-    public Window() {
+    public Window(string url = "http://127.0.0.1:8025/") {
         ManualResetEventSlim loaded = new ManualResetEventSlim();
         thread = new Thread(() => {
-            Form = NewMainForm();
+            // Mono posts every thread's await continuations to the thread that made its first
+            // control; point them at this one, as in the program, where there is only one.
+            FieldInfo posts = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", Program.Any);
+            if (posts != null) { Control here = new Control(); here.CreateControl(); posts.SetValue(null, here); }
+            Form = NewMainForm(url);
             Form.Load += (s, e) => loaded.Set();
             Application.Run(new ApplicationContext(Form));
         });
@@ -62,14 +67,16 @@ public class WindowTests {
 
     [Fact]
     public void AnOutsideAddressIsCancelledAndTheServicePageStays() {
-        using (new Service(Page))
+        using (Service service = new Service(Page))
         using (Service outside = new Service("<html><head><title>Fremd</title></head></html>", 8026))
-        using (Window w = new Window()) {
+        using (Window w = new Window("http://127.0.0.1:8025/start")) {
             w.Until(() => w.Form.Text == "Posteingang", "Titel der Seite");
             w.On(() => w.Web.CoreWebView2.Navigate("http://127.0.0.1:8026/"));
-            Thread.Sleep(1000);
+            Thread.Sleep(2500);
             Assert.Equal("Posteingang", w.On(() => w.Form.Text));
             Assert.Empty(outside.Requests);
+            // The cancelled navigation is no failed load: the start page is not loaded again.
+            Assert.Equal(1, service.Count("GET /start "));
         }
     }
 
