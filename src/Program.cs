@@ -46,14 +46,14 @@ static class PellatoMail {
 
     static int OldStyle(string[] args) {
         StringBuilder rest = new StringBuilder();
-        bool appged = false;
+        bool modeGiven = false;
         foreach (string a in args) {
             // The back end gets --app only when none of the mode flags is already present. --show
             // is never passed on.
-            if (a == "--app" || a == "--no-browser" || a == "--nach-update") appged = true;
+            if (a == "--app" || a == "--no-browser" || a == "--nach-update") modeGiven = true;
             if (a != "--show") rest.Append(' ').Append(Quote(a));
         }
-        if (!appged) rest.Append(" --app");
+        if (!modeGiven) rest.Append(" --app");
         if (!StartBackend(rest.ToString().Trim(), true)) return 1;
         return 0;
     }
