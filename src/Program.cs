@@ -190,7 +190,7 @@ class MainForm : Form {
     readonly NotifyIcon tray;
     readonly System.Windows.Forms.Timer watch;
     readonly string startUrl;
-    bool quitting, ready;
+    bool quitting, initStarted;
     int downCount, failCount;
     readonly string stateFile;
 
@@ -249,8 +249,8 @@ class MainForm : Form {
     async Task InitWeb() {
         // This guard stops a second setup when ShowWindow calls InitWeb while the setup from Load
         // is still awaiting.
-        if (web.CoreWebView2 != null || ready) return;
-        ready = true;
+        if (web.CoreWebView2 != null || initStarted) return;
+        initStarted = true;
         string profile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Pellato-Mail", "WebView2");
         CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, profile, null);
         await web.EnsureCoreWebView2Async(env);
