@@ -149,7 +149,7 @@ static class PellatoMail {
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
         Application.ThreadException += (s, e) => Log("Fehler (Oberfläche): " + e.Exception);
         AppDomain.CurrentDomain.UnhandledException += (s, e) => Log("Fehler (schwer): " + e.ExceptionObject);
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (s, e) => {
+        TaskScheduler.UnobservedTaskException += (s, e) => {
             Log("Fehler (Aufgabe): " + e.Exception);
             e.SetObserved();
         };
@@ -203,8 +203,8 @@ class MainForm : Form {
         Text = "Pellato-Mail";
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
         StartPosition = FormStartPosition.CenterScreen;
-        Size = new System.Drawing.Size(1500, 900);
-        MinimumSize = new System.Drawing.Size(480, 400);
+        Size = new Size(1500, 900);
+        MinimumSize = new Size(480, 400);
         LoadState();
 
         web.Dock = DockStyle.Fill;
