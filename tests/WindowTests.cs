@@ -20,19 +20,19 @@ sealed class Window : IDisposable {
     public static void Call(Form form, string name) { form.GetType().GetMethod(name, Program.Any).Invoke(form, null); }
 
     public Window(string url = "http://127.0.0.1:8025/") {
-        ManualResetEventSlim loaded = new ManualResetEventSlim();
+        ManualResetEventSlim shown = new ManualResetEventSlim();
         thread = new Thread(() => {
             // Mono posts every thread's await continuations to the thread that made its first
             // control; point them at this one, as in the program, where there is only one.
             FieldInfo posts = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", Program.Any);
             if (posts != null) { Control here = new Control(); here.CreateControl(); posts.SetValue(null, here); }
             Form = NewMainForm(url);
-            Form.Load += (s, e) => loaded.Set();
+            Form.Shown += (s, e) => shown.Set();
             Application.Run(new ApplicationContext(Form));
         });
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        loaded.Wait();
+        shown.Wait();
     }
 
     public T On<T>(Func<T> f) { return (T)Form.Invoke(f); }
@@ -41,8 +41,9 @@ sealed class Window : IDisposable {
     public void Until(Func<bool> condition, string what) { Program.Until(() => On(condition), what); }
 
     public void Dispose() {
-        On(() => Application.ExitThread());
-        thread.Join();
+        // Mono now and then drops the quit that ExitThread posts, so it is posted again until the
+        // thread ends.
+        do On(() => Application.ExitThread()); while (!thread.Join(1000));
     }
 }
 
